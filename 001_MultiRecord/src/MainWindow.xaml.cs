@@ -100,7 +100,7 @@ accountReady=testing||license.Account!=null;
  private void ConfigureLanguageSelector()
  {
   initializingLanguage=true;LanguageSelector.ItemsSource=Localization.Options;
-  LanguageSelector.SelectedValuePath="Value";
+  LanguageSelector.SelectedValuePath="Value";LanguageSelector.DisplayMemberPath="NativeName";
   LanguageSelector.SelectedValue=settings.Language;initializingLanguage=false;
  }
  private void LanguageSelector_Changed(object sender,SelectionChangedEventArgs e)

@@ -183,7 +183,7 @@ public sealed class BrowserPeer
 
   public async Task PrepareAsync(string path, Quality quality, AudioMode audio)
   {
-    if (audio is AudioMode.ActiveWindow or AudioMode.SelectedApplication)
+    if (audio is AudioMode.Microphone or AudioMode.Both)
     {
       throw new IOException("Las pestañas admiten su propio audio o silencio. " +
         "Para micrófono, usa captura de ventana.");

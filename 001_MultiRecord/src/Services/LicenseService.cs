@@ -93,7 +93,7 @@ public sealed partial class LicenseService
       // Hashing the machine GUID together with the user SID makes the id differ per Windows user
       // on the same machine.
       return "MRD-" + Convert.ToHexString(SHA256.HashData(
-        Encoding.UTF8.GetBytes($"MultiRecord/device/v1|{machineGuid}|{user}")));
+        System.Text.Encoding.UTF8.GetBytes($"MultiRecord/device/v1|{machineGuid}|{user}")));
     }
     catch (Exception exception) when (exception is SecurityException or UnauthorizedAccessException or IOException)
     {
@@ -117,7 +117,7 @@ public sealed partial class LicenseService
     }
     var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(path), null,
       DataProtectionScope.CurrentUser);
-    var content = Encoding.UTF8.GetString(decrypted);
+    var content = System.Text.Encoding.UTF8.GetString(decrypted);
     // Older stores held one raw key; a JSON array holds several.
     if (!content.StartsWith('['))
     {

@@ -96,7 +96,7 @@ public sealed class RecordingSession : INotifyPropertyChanged
     public bool CanPause => State is RecordingState.Recording or RecordingState.Paused;
     public bool CanStart => State is RecordingState.Ready or RecordingState.Stopped or RecordingState.Failed;
     public bool HasVideo => !IsActive && OutputPath is not null && File.Exists(OutputPath);
-    public bool HasMicrophone => Options.Audio is AudioMode.Microphone or AudioMode.TabAndMicrophone;
+    public bool HasMicrophone => Options.Audio is AudioMode.Microphone or AudioMode.Both;
     public double AudioLevel => (audio?.Peak ?? 0) * 100;
     public string Notice => Error ??
         (processingProgress >= 0 && State == RecordingState.Stopping

@@ -111,7 +111,7 @@ public sealed class RecoveryWindow : Window
                     await Services.MediaFiles.RecoverAsync(input, output, new Progress<double>(v => progress.Value = v), cancellation.Token);
                     // Marker written next to the original only after a successful copy; the
                     // original file itself is left in place.
-                    File.WriteAllText(input + ".recovered.json", System.Text.Json.JsonSerializer.Serialize(new { output, size = new FileInfo(input).Length }));
+                    File.WriteAllText(input + ".recovered.json", System.Text.Json.JsonSerializer.Serialize(new { Output = output, Length = new FileInfo(input).Length }));
                     successes++;
                 }
                 catch (OperationCanceledException) { throw; }

@@ -196,7 +196,7 @@ public partial class SourceDialog:Window
             var monitor=NativeMethods.MonitorFor(rectangle);
             // Region sources carry handle 0 and the device of the monitor that holds the
             // rectangle.
-            region=new CaptureSource(CaptureKind.Region,$"Zona {rectangle.Width} × {rectangle.Height}",0,monitor.DeviceId,rectangle);
+            region=new CaptureSource(CaptureKind.Region,$"Zona {rectangle.Width} × {rectangle.Height}",0,monitor.device,rectangle);
             RegionInfo.Text=$"{rectangle.Width} × {rectangle.Height} px · Posición {rectangle.X}, {rectangle.Y}";
             UpdateEstimate();
         }
@@ -212,7 +212,7 @@ public partial class SourceDialog:Window
         if(Kind.SelectedIndex==2)
         {
             source=TabsList.SelectedItem is Services.BrowserPeer t
-                ?new CaptureSource(CaptureKind.BrowserTab,t.Name,TargetId:t.Id):null;
+                ?new CaptureSource(CaptureKind.BrowserTab,t.Name,TabId:t.Id):null;
         }
         if(Kind.SelectedIndex==3&&MonitorList.SelectedItem is Forms.Screen selectedScreen)
         {
