@@ -11,7 +11,7 @@ public sealed partial class SignedLicenseValidator
         try
         {
             if (keys.Count == 0) return new LicenseResult(false, "No hay una clave pública para verificar licencias.");
-            var parts = (key ?? "").Trim().Split('.');
+            var parts = key.Trim().Split('.');
             if (parts.Length != 2) return new LicenseResult(false, "La clave de licencia no tiene un formato válido.");
             byte[] json, signature;
             try { json = Convert.FromBase64String(parts[0]); signature = Convert.FromBase64String(parts[1]); }
@@ -40,7 +40,7 @@ public sealed partial class SignedLicenseValidator
     private List<RSA> PublicKeys()
     {
         var keys = new List<RSA>();
-        var text = (publicKey ?? "").AsSpan();
+        var text = publicKey.AsSpan();
         while (PemEncoding.TryFind(text, out var fields))
         {
             var rsa = RSA.Create();

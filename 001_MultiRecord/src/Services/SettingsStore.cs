@@ -30,7 +30,7 @@ public sealed class SettingsStore
                 ?? throw new System.Text.Json.JsonException();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
-            or System.Text.Json.JsonException or NotSupportedException)
+            or System.Text.Json.JsonException)
         {
             LoadWarning = "No se pudo leer la configuración guardada. Se usan los valores predeterminados.";
             return new AppSettings();
