@@ -81,20 +81,22 @@ public sealed class BrowserBridge : IAsyncDisposable
             context.Response.Close();
             return;
         }
-        using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
-        var peer = new BrowserPeer(socket);
+        BrowserPeer? peer = null;
         try
         {
+            using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            peer = new BrowserPeer(socket);
             // The tab is listed once its hello arrives, and stays listed while its connection lasts.
             await peer.ReceiveAsync(() => { lock (gate) tabs.Add(peer); }, stopping.Token);
         }
         catch (Exception)
         {
-            // A tab that fails or goes away ends here; ReceiveAsync has already marked it failed.
+            // A tab that fails, goes away or drops during the handshake ends here, so DisposeAsync
+            // never sees a faulted connection; ReceiveAsync has already marked a peer failed.
         }
         finally
         {
-            lock (gate) tabs.Remove(peer);
+            if (peer is not null) lock (gate) tabs.Remove(peer);
         }
     }
 
