@@ -55,11 +55,13 @@ public sealed class FfmpegEncoder : IAsyncDisposable
 {
     private readonly NamedPipeServerStream videoPipe, audioPipe; private readonly Process process;
     /// <summary>
-    /// Each channel holds at most four buffers, so a slow encoder pushes back on WriteAsync instead
-    /// of letting frames pile up in memory.
+    /// The video channel holds at most four buffers, so a slow encoder pushes back on WriteAsync
+    /// instead of letting frames pile up in memory. The audio channel holds 64 (about 2 s at
+    /// 30 fps, under 1 MB), because ffmpeg reads no audio until the video encoder has put out its
+    /// first packet, which libx264 holds back for about 20 frames.
     /// </summary>
     private readonly Task videoWriter, audioWriter, stderr, stdout; private readonly bool hasAudio; private readonly Channel<byte[]> video = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(4) { SingleReader = true, SingleWriter = true });
-    private readonly Channel<byte[]> audio = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(4) { SingleReader = true, SingleWriter = true });
+    private readonly Channel<byte[]> audio = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(64) { SingleReader = true, SingleWriter = true });
     // A writer must be able to unwind instead of waiting forever on
     // pipe.WaitForConnectionAsync or channel reads; cancelling this source is
     // the single escape hatch.
