@@ -13,18 +13,23 @@ public sealed partial class LicenseService
   public void Refresh()
   {
     Account = accountStore.Load();
-    string[] keys;
-    try { keys = ReadKeys(); }
-    catch (Exception exception) when (exception is IOException or CryptographicException
-      or UnauthorizedAccessException or JsonException)
-    {
-      // An unreadable activation store counts as no activations, as in Activate.
-      keys = Array.Empty<string>();
-    }
-    var results = keys.Select(validator.Validate).ToList();
+    var results = ReadKeysOrNone().Select(validator.Validate).ToList();
     if (!string.IsNullOrEmpty(Account?.License)) results.Add(validator.Validate(Account.License));
     Licenses = results;
     Entitlements = LicenseEntitlements.From(results);
     Status = results.FirstOrDefault(r => r.Valid) ?? new LicenseResult(false, "Versión gratuita");
+  }
+
+  /// <summary>
+  /// The stored keys, or none when the activation store cannot be read.
+  /// </summary>
+  private string[] ReadKeysOrNone()
+  {
+    try { return ReadKeys(); }
+    catch (Exception exception) when (exception is IOException or CryptographicException
+      or UnauthorizedAccessException or JsonException)
+    {
+      return Array.Empty<string>();
+    }
   }
 }

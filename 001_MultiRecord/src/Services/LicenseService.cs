@@ -130,14 +130,8 @@ public sealed partial class LicenseService
   {
     var result = validator.Validate(key);
     if (!result.Valid) return result;
-    string[] current;
-    try { current = ReadKeys(); }
-    catch (Exception exception) when (exception is IOException or CryptographicException
-      or UnauthorizedAccessException or JsonException)
-    {
-      // A corrupted activation store must not prevent replacing it with a valid key.
-      current = Array.Empty<string>();
-    }
+    // A corrupted activation store must not prevent replacing it with a valid key.
+    var current = ReadKeysOrNone();
     // The new key replaces any exact copy, any key that no longer validates and any key with the
     // same LicenseId, and it always goes last.
     var updated = current.Where(k => k != key.Trim())
