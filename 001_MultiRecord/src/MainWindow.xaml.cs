@@ -198,10 +198,10 @@ accountReady=testing||license.Account!=null;
  tray=new(){Visible=true,Text="MultiRecord",Icon=trayIcon??System.Drawing.SystemIcons.Application};var m=new System.Windows.Forms.ContextMenuStrip();m.Items.Add("Mostrar aplicación",null,(_,_)=>ShowApp());m.Items.Add("Iniciar todas",null,async(_,_)=>await Execute(()=>coordinator.StartAsync()));m.Items.Add("Detener todas",null,async(_,_)=>await StopRequested());m.Items.Add(new System.Windows.Forms.ToolStripSeparator());m.Items.Add("Salir",null,async(_,_)=>await ExitAsync());tray.ContextMenuStrip=m;tray.DoubleClick+=(_,_)=>ShowApp();}
  private void ShowApp(){Show();WindowState=WindowState.Normal;Activate();}
  /// <summary>
- /// The first close is cancelled so recordings can stop asynchronously. ExitAsync sets exiting, and
- /// the later Shutdown then closes the window without coming back here.
+ /// Every close is cancelled so recordings can stop asynchronously; one made while ExitAsync is
+ /// still running starts nothing more. The later Shutdown ignores the cancel and closes the window.
  /// </summary>
- private async void OnClosing(object? s,CancelEventArgs e){if(exiting)return;e.Cancel=true;await ExitAsync();}
+ private async void OnClosing(object? s,CancelEventArgs e){e.Cancel=true;if(exiting)return;await ExitAsync();}
  /// <summary>
  /// On failure the flags are reset, so the user can retry exiting once the error has been shown.
  /// </summary>
