@@ -268,7 +268,7 @@ public sealed class ClipEditorWindow : Window
         timeline.PreviewMouseLeftButtonDown += (_, _) => seeking = true;
         // The seek happens on mouse release, so dragging does not move the player on every change.
         timeline.PreviewMouseLeftButtonUp += (_, _) => { seeking = false; player.Position = TimeSpan.FromSeconds(timeline.Value); };
-        timeline.ValueChanged += (_, _) => { if (!updating && input != null) player.Position = TimeSpan.FromSeconds(timeline.Value); };
+        timeline.ValueChanged += (_, _) => { if (!updating && !seeking && input != null) player.Position = TimeSpan.FromSeconds(timeline.Value); };
         timer.Tick += (_, _) =>
         {
             if (input == null) return;
