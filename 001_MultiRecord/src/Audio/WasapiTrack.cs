@@ -120,7 +120,10 @@ public sealed class WasapiTrack : IDisposable
             if (!disposed && e.Exception is not null)
                 Failure = "El dispositivo de audio dejó de estar disponible: " + e.Exception.Message;
         };
-        capture.StartRecording();
+        // A start refused by the device, such as denied access or a busy microphone, releases the
+        // capture and the device here, since the caller never gets the track to dispose.
+        try { capture.StartRecording(); }
+        catch { capture.Dispose(); device?.Dispose(); throw; }
     }
 
     private void OnData(object? sender, WaveInEventArgs e)
