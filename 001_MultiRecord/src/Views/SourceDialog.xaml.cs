@@ -27,15 +27,17 @@ public partial class SourceDialog:Window
         AudioList.ItemsSource=Enum.GetValues<AudioMode>().Select(VideoProfile.AudioLabel);
         RefreshWindows();
         MonitorList.ItemsSource=Forms.Screen.AllScreens;MonitorList.SelectedIndex=0;
-        // The estimate depends on the monitor only in fullscreen mode.
-        MonitorList.SelectionChanged+=(_,_)=>{ if(Kind.SelectedIndex==3) UpdateEstimate();};
+        // The description and the estimate depend on the monitor only in fullscreen mode.
+        MonitorList.SelectionChanged+=(_,_)=>{ if(Kind.SelectedIndex!=3) return;
+            if(MonitorList.SelectedItem is Forms.Screen screen) RegionInfo.Text=$"Pantalla completa · {screen.Bounds.Width} × {screen.Bounds.Height} px · Posición {screen.Bounds.X}, {screen.Bounds.Y}";
+            UpdateEstimate();};
         try{MicrophoneList.ItemsSource=AudioService.Microphones();MicrophoneList.SelectedIndex=0;}catch(Exception ex){MicrophoneInfo.Text=ex.Message;}
         if(MicrophoneList.Items.Count==0) MicrophoneInfo.Text=Services.Localization.T("source.micMissing");
         // The Kind combo order matches the numeric CaptureKind values, so a saved kind becomes its
         // index directly.
         Kind.SelectedIndex=(int?)(current?.Source.Kind)??0;
-        // IndexOf returns -1 when the saved quality is not offered here, and UpdateEstimate skips
-        // a negative index.
+        // IndexOf returns -1 when the saved quality is not offered here; UpdateEstimate skips a
+        // negative index, and Save_Click then stores the default, Medium.
         QualityList.SelectedIndex=Array.IndexOf(QualityOptions,current?.Quality??Quality.Medium);
         AudioList.SelectedIndex=(int)(current?.Audio??(MicrophoneList.Items.Count==0?AudioMode.System:AudioMode.Both));
         // In tab mode the audio list has only two entries, so a saved None maps to 0 and every
@@ -55,7 +57,7 @@ public partial class SourceDialog:Window
             // If the saved microphone is no longer present, the first listed device stays
             // selected.
             MicrophoneList.SelectedItem=MicrophoneList.Items.OfType<MicrophoneDevice>().FirstOrDefault(m=>m.Id==current.MicrophoneId)??MicrophoneList.SelectedItem;
-            if(current.Source.Kind==CaptureKind.Region){region=current.Source;RegionInfo.Text=region.Name;}
+            if(current.Source.Kind==CaptureKind.Region){region=current.Source;RegionInfo.Text=region.Name;UpdateEstimate();}
         }
         // Meter value is peak times volume times 100, so peak 0.4 at volume 1.5 gives 60; the bar
         // caps it at its maximum of 100. The test stops itself once the clock passes testEnd.
@@ -230,7 +232,7 @@ public partial class SourceDialog:Window
         // The microphone test is stopped before saving so its lease does not stay open during
         // recording.
         StopTest();
-        Result=new RecordingOptions{Source=source,Quality=QualityOptions[QualityList.SelectedIndex],
+        Result=new RecordingOptions{Source=source,Quality=QualityList.SelectedIndex<0?Quality.Medium:QualityOptions[QualityList.SelectedIndex],
             Audio=audioMode,MicrophoneId=(MicrophoneList.SelectedItem as MicrophoneDevice)?.Id,
             MicrophoneVolume=(float)Volume.Value};
         DialogResult=true;
