@@ -29,7 +29,7 @@ public partial class SourceDialog:Window
         MonitorList.ItemsSource=Forms.Screen.AllScreens;MonitorList.SelectedIndex=0;
         // The description and the estimate depend on the monitor only in fullscreen mode.
         MonitorList.SelectionChanged+=(_,_)=>{ if(Kind.SelectedIndex!=3) return;
-            if(MonitorList.SelectedItem is Forms.Screen screen) RegionInfo.Text=$"Pantalla completa · {screen.Bounds.Width} × {screen.Bounds.Height} px · Posición {screen.Bounds.X}, {screen.Bounds.Y}";
+            if(MonitorList.SelectedItem is Forms.Screen screen) RegionInfo.Text=FullscreenInfo(screen);
             UpdateEstimate();};
         try{MicrophoneList.ItemsSource=AudioService.Microphones();MicrophoneList.SelectedIndex=0;}catch(Exception ex){MicrophoneInfo.Text=ex.Message;}
         if(MicrophoneList.Items.Count==0) MicrophoneInfo.Text=Services.Localization.T("source.micMissing");
@@ -110,7 +110,7 @@ public partial class SourceDialog:Window
         if(RegionButton is not null)RegionButton.Visibility=Kind.SelectedIndex==3?Visibility.Collapsed:Visibility.Visible;
         if(Kind.SelectedIndex==3&&RegionInfo is not null&&MonitorList?.SelectedItem is Forms.Screen selectedScreen)
         {
-            RegionInfo.Text=$"Pantalla completa · {selectedScreen.Bounds.Width} × {selectedScreen.Bounds.Height} px · Posición {selectedScreen.Bounds.X}, {selectedScreen.Bounds.Y}";
+            RegionInfo.Text=FullscreenInfo(selectedScreen);
         }
         if(AudioList is not null)
         {
@@ -123,6 +123,8 @@ public partial class SourceDialog:Window
         }
         UpdateEstimate();
     }
+    private static string FullscreenInfo(Forms.Screen screen)=>
+        $"Pantalla completa · {screen.Bounds.Width} × {screen.Bounds.Height} px · Posición {screen.Bounds.X}, {screen.Bounds.Y}";
     private void Quality_Changed(object sender,SelectionChangedEventArgs e) => UpdateEstimate();
 
     private void UpdateEstimate()
