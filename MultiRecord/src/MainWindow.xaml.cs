@@ -74,7 +74,7 @@ accountReady=testing||license.Account!=null;
   int active=coordinator.ActiveCount;Counter.Text=Localization.T("main.activeCount",active,license.Limit);
   LicenseButton.Content=license.Entitlements.Editor?Localization.T("main.pro"):Localization.T("main.free");
   LicenseButton.ToolTip=license.Account?.Email??Localization.T("license.signIn");
-  EditorButton.Content=license.Entitlements.Clips?Localization.T("main.clip"):Localization.T("main.clip");
+  EditorButton.Content=Localization.T("main.clip");
   EmptyPanel.Visibility=coordinator.Sessions.Count==0?Visibility.Visible:Visibility.Collapsed;
   Footer.Text=Localization.T("main.footer",settings.Hotkey);
   // Disk and bitrate figures refresh only every 10 ticks, about every 3 s, because DriveInfo hits
