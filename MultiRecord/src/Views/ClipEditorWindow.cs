@@ -112,9 +112,9 @@ public sealed class ClipEditorWindow : Window
         {
             var entitlements = CurrentEntitlements();
             EditorExport.RequireClips(entitlements);
-            var open = new OpenFileDialog { Filter = "Proyecto MultiRecord|*.mrproject" };
-            if (open.ShowDialog(this) != true) return;
-            var project = EditorProject.Load(open.FileName);
+            var dialog = new OpenFileDialog { Filter = "Proyecto MultiRecord|*.mrproject" };
+            if (dialog.ShowDialog(this) != true) return;
+            var project = EditorProject.Load(dialog.FileName);
             // A project file can carry mute or speed settings made under the editor tier. Opening
             // it asks for that tier as well, not only the clips entitlement.
             if (project.Muted || project.Speed != 1) EditorExport.RequireEditor(entitlements);
