@@ -124,7 +124,7 @@ public static class EditorExport
     // Concat takes inputs interleaved per segment, e.g. [v0][a0][v1][a1].
     filter.Add(string.Concat(Enumerable.Range(0, count).Select(i => $"[v{i}]{(audio ? $"[a{i}]" : "")}"))
       + $"concat=n={count}:v=1:a={(audio ? 1 : 0)}[outv]" + (audio ? "[outa]" : ""));
-    var args = new List<string?>
+    var args = new List<string>
     {
       "-filter_complex_threads", "1", "-filter_complex", string.Join(';', filter), "-map", "[outv]"
     };
