@@ -113,12 +113,12 @@ public static class EditorExport
       var segment = project.Segments[i];
       // Speed divides timestamps, e.g. 2.0 halves them; pad rounds odd sizes up to even, e.g.
       // 1281×721 becomes 1282×722, as yuv420p needs.
-      filter.Add($"[vs{i}]trim=start={D(segment.Start)}:end={D(segment.End)},setpts=(PTS-STARTPTS)/{D(project.Speed)},pad=ceil(iw/2)*2:ceil(ih/2)*2,setsar=1[v{i}]");
+      filter.Add($"[vs{i}]trim=start={Invariant(segment.Start)}:end={Invariant(segment.End)},setpts=(PTS-STARTPTS)/{Invariant(project.Speed)},pad=ceil(iw/2)*2:ceil(ih/2)*2,setsar=1[v{i}]");
       if (audio)
       {
         // The audio uses atempo with the same factor so both streams keep the same length after
         // concat.
-        filter.Add($"[as{i}]atrim=start={D(segment.Start)}:end={D(segment.End)},asetpts=PTS-STARTPTS,atempo={D(project.Speed)}[a{i}]");
+        filter.Add($"[as{i}]atrim=start={Invariant(segment.Start)}:end={Invariant(segment.End)},asetpts=PTS-STARTPTS,atempo={Invariant(project.Speed)}[a{i}]");
       }
     }
     // Concat takes inputs interleaved per segment, e.g. [v0][a0][v1][a1].
@@ -145,6 +145,6 @@ public static class EditorExport
   /// <summary>
   /// Invariant culture keeps "." as the decimal separator; a comma would break the filter syntax.
   /// </summary>
-  internal static string D(double value) =>
+  internal static string Invariant(double value) =>
     value.ToString("0.######", CultureInfo.InvariantCulture);
 }
