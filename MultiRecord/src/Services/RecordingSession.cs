@@ -277,7 +277,7 @@ public sealed class RecordingSession : INotifyPropertyChanged
                 var frame = capture.FrameAt(target) ?? throw new InvalidOperationException("No se pudo capturar la ventana.");
                 // Reads one frame's worth of 48 kHz audio; for example, at 30 fps that is 1600
                 // samples.
-                var samples = Options.Audio == AudioMode.None ? null : audio!.Read(target, 48000 / fps, MicrophoneVolume, MicrophoneMuted);
+                var samples = Options.Audio == AudioMode.None ? null : audio!.Read(target, AudioTimeline.Rate / fps, MicrophoneVolume, MicrophoneMuted);
                 await encoder!.WriteAsync(frame.Pixels, samples, stop.Token);
                 // Elapsed time comes from the count of frames written, so it excludes paused time.
                 ElapsedSeconds = ++frames / (double)fps;
