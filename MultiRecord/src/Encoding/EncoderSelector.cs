@@ -47,7 +47,7 @@ public static class EncoderSelector
         using var cts = new CancellationTokenSource(timeout);
         try { await process.WaitForExitAsync(cts.Token); }
         catch (OperationCanceledException) { if (!process.HasExited) process.Kill(true); await process.WaitForExitAsync(); return (-1, "El codificador excedió el tiempo de espera."); }
-        await output; var code = process.ExitCode; string err = await error; return (code, err);
+        await output; return (process.ExitCode, await error);
     }
 }
 
