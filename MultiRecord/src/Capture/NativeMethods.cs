@@ -54,7 +54,7 @@ EnumWindows(delegate(nint h,nint _){
     int cloaked;DwmGetWindowAttribute(h,14,out cloaked,4);if(cloaked!=0)return true;
     // Titles longer than the buffer are cut short.
     var t=new StringBuilder(1024);GetWindowText(h,t,t.Capacity);if(t.Length==0)return true;
-    uint pid;GetWindowThreadProcessId(h,out pid);if((long)pid==Environment.ProcessId)return true;
+    uint pid;GetWindowThreadProcessId(h,out pid);if(pid==Environment.ProcessId)return true;
     try{ 
         var p=Process.GetProcessById((int)pid);
         try{

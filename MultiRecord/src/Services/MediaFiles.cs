@@ -96,7 +96,7 @@ public static class MediaFiles
     }
 
     public static async Task ConvertAsync(string input, string output,
-                                          System.Collections.Generic.IEnumerable<string> encoding,
+                                          IEnumerable<string> encoding,
                                           double duration,
                                           IProgress<double>? progress, CancellationToken token)
     {

@@ -60,7 +60,7 @@ public sealed class RecordingSession : INotifyPropertyChanged
         var latest = capture?.Latest;
         if (previews && latest is not null)
         {
-            var image = BitmapSource.Create(latest.Width, latest.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, latest.Pixels, latest.Width * 4);
+            var image = BitmapSource.Create(latest.Width, latest.Height, 96, 96, PixelFormats.Bgra32, null, latest.Pixels, latest.Width * 4);
             // Frozen bitmaps can be read from other threads and bound without copying.
             image.Freeze();
             // Both axes use the width ratio, so the preview keeps its aspect and is at most 480

@@ -194,7 +194,7 @@ public sealed class ClipEditorWindow : Window
         mute = new CheckBox { Content = "Silenciar video unido", Margin = new Thickness(0, 7, 14, 7) };
         speed = new ComboBox { ItemsSource = new[] { "0,5 ×", "0,75 ×", "1 ×", "1,25 ×", "1,5 ×", "2 ×" }, SelectedIndex = 2, Width = 120 };
         player = new MediaElement { Height = 220, LoadedBehavior = MediaState.Manual,
-            UnloadedBehavior = MediaState.Close, Stretch = System.Windows.Media.Stretch.Uniform };
+            UnloadedBehavior = MediaState.Close, Stretch = Stretch.Uniform };
         timeline = new Slider { Minimum = 0, Margin = new Thickness(0, 12, 0, 6) };
         start = new TextBox { Text = "00:00:00.000", Width = 150 };
         end = new TextBox { Text = "00:00:00.000", Width = 150 };
