@@ -248,8 +248,8 @@ public partial class SourceDialog:Window
         {
             test=audio.Acquire(new RecordingOptions{Audio=AudioMode.Microphone,
                 MicrophoneId=(MicrophoneList.SelectedItem as MicrophoneDevice)?.Id});
-            // The test runs until the clock is six units past the start; the meter timer checks
-            // this on each tick.
+            // The test runs for six seconds of MonotonicClock time; the meter timer checks this on
+            // each tick.
             testEnd=MonotonicClock.Now+6;TestButton.Content=Services.Localization.T("source.stopTest");
             MicrophoneInfo.Text=Services.Localization.T("source.speak");timer.Start();
         }
